@@ -138,8 +138,8 @@ public sealed class TelegramService : IDisposable
         {
             var value = what switch
             {
-                "api_id" => "YOUR_API_ID",
-                "api_hash" => "YOUR_API_HASH",
+                "api_id" => TelegramCredentials.ApiId,
+                "api_hash" => TelegramCredentials.ApiHash,
                 "session_pathname" => SessionFile,
                 "device_model" => "BotPane for Windows",
                 "system_version" => Environment.OSVersion.VersionString,
