@@ -148,6 +148,7 @@ public class TelegramServiceTests
         Assert.Equal(
             [MediaKind.Photo, MediaKind.Image, MediaKind.Pdf, MediaKind.Voice, MediaKind.Audio, MediaKind.Audio, MediaKind.Video, MediaKind.File],
             media.Select(item => item.Kind));
+        Assert.All(media, item => Assert.True(File.Exists(item.LocalPath)));
         Assert.Equal("photo", File.ReadAllText(media[0].LocalPath!));
         Assert.Equal("a.pdf", File.ReadAllText(media[2].LocalPath!));
         Assert.Equal("1:15", media[3].Summary);
