@@ -28,14 +28,20 @@ sealed class ServerState
 
     static readonly object Gate = new();
 
-    /// <summary>Loads the file, lets change alter it and writes it back, under one lock.</summary>
+    /// <summary>Loads the file, lets change alter it and writes it back when it changed, under one lock.</summary>
     public static T Update<T>(string path, Func<ServerState, T> change)
     {
         lock (Gate)
         {
-            var state = File.Exists(path) ? JsonSerializer.Deserialize<ServerState>(File.ReadAllText(path), Json) ?? new() : new();
+            var before = File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+            var state = before.Length > 0 ? JsonSerializer.Deserialize<ServerState>(before, Json) ?? new() : new();
             var result = change(state);
-            File.WriteAllText(path, JsonSerializer.Serialize(state, Json));
+            var after = JsonSerializer.Serialize(state, Json);
+            if (after != before)
+            {
+                File.WriteAllText(path, after);
+            }
+
             return result;
         }
     }
