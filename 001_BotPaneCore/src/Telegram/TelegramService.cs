@@ -590,10 +590,9 @@ public sealed class TelegramService : IDisposable
             var client = _client;
             if (client is not null)
             {
-                // Dispose runs only if LogOut succeeds; on failure, only the reference is dropped
-                // in finally.
-                await client.Auth_LogOut().ConfigureAwait(false);
-                client.Dispose();
+                // Dispose runs whether or not LogOut succeeds; a failure of either is caught below.
+                try { await client.Auth_LogOut().ConfigureAwait(false); }
+                finally { client.Dispose(); }
             }
         }
         catch (Exception)
