@@ -471,7 +471,7 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                _messages = new();
+                _messages = _messages.Where(message => message.Id == 0).ToList();
                 RebuildMessages();
             }
             // A tray badge makes unread work visible when the window is behind others.
@@ -499,7 +499,8 @@ public sealed partial class MainWindow : Window
         try
         {
             var history = await Task.Run(() => Telegram.LoadHistoryAsync(chat, 60));
-            _messages = history.Select(ToRow).ToList();
+            // Local notices (id 0) are not in the history, so they are kept after it.
+            _messages = history.Select(ToRow).Concat(_messages.Where(message => message.Id == 0)).ToList();
             RebuildMessages();
 
             var settings = AppServices.Current.Settings;
@@ -793,7 +794,7 @@ public sealed partial class MainWindow : Window
             var target = Path.Combine(folder, Path.GetFileName(path));
             File.Copy(path, target, overwrite: true);
         }
-        catch { }
+        catch (Exception ex) { AddLocalNotice("Save failed. " + ex.Message); }
     }
 
     private async void Attach_Click(object sender, RoutedEventArgs e)
@@ -1001,9 +1002,12 @@ public sealed partial class MainWindow : Window
 
     private void OnClosed(object sender, WindowEventArgs args)
     {
-        AppServices.Current.Telegram.Updated -= OnTelegramUpdated;
-        MacTheme.Changed -= ApplyTheme;
-        if (_closingForExit || App.IsExiting) return;
+        if (_closingForExit || App.IsExiting)
+        {
+            AppServices.Current.Telegram.Updated -= OnTelegramUpdated;
+            MacTheme.Changed -= ApplyTheme;
+            return;
+        }
         // Closing a WinUI window exits the app, so hide instead and keep the process in the tray.
         args.Handled = true;
         AppWindow.Hide();
