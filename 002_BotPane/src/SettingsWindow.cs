@@ -217,8 +217,11 @@ public sealed partial class SettingsWindow : Window
         {
             try
             {
-                // Awaiting resumes on the UI thread, so the combo can be filled below.
+                // Awaiting resumes on the UI thread, so the combo can be filled below. The other
+                // controls are filled by now, so the user's changes during the load are saved.
+                _loading = false;
                 IReadOnlyList<BotChat> chats = await Task.Run(() => services.Telegram.LoadChatsAsync());
+                _loading = true;
                 _chats.Clear();
                 _chats.AddRange(chats);
                 BotCombo.Items.Clear();
