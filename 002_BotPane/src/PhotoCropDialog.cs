@@ -126,13 +126,13 @@ namespace BotPane
             // 427x420 case offX is about 106.5 and offY is 0.
             double offX = (ViewWidth - drawnW) / 2, offY = (ViewHeight - drawnH) / 2;
             // Subtract the bar offset so coordinates are relative to the drawn image, and clamp so
-            // a drag started in the bars snaps to the image edge.
-            double cropX = Math.Clamp(Math.Min(selStartX, selEndX) - offX, 0, drawnW);
-            double cropY = Math.Clamp(Math.Min(selStartY, selEndY) - offY, 0, drawnH);
-            // Width and height are capped so the rectangle never runs past the drawn image's right
-            // or bottom edge, and are at least 1 view unit.
-            double cropW = Math.Clamp(Math.Abs(selEndX - selStartX), 1, drawnW - cropX);
-            double cropH = Math.Clamp(Math.Abs(selEndY - selStartY), 1, drawnH - cropY);
+            // a drag started in the bars snaps to the image edge, at least 1 view unit inside it.
+            double cropX = Math.Clamp(Math.Min(selStartX, selEndX) - offX, 0, drawnW - 1);
+            double cropY = Math.Clamp(Math.Min(selStartY, selEndY) - offY, 0, drawnH - 1);
+            // Width and height run to the selection's far edge, are capped so the rectangle never
+            // runs past the drawn image's right or bottom edge, and are at least 1 view unit.
+            double cropW = Math.Clamp(Math.Max(selStartX, selEndX) - offX - cropX, 1, drawnW - cropX);
+            double cropH = Math.Clamp(Math.Max(selStartY, selEndY) - offY - cropY, 1, drawnH - cropY);
 
             // Dividing by scale converts view units back to source pixels. The uint casts
             // truncate, so edges can round down by a pixel.
