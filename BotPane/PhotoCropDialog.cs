@@ -18,15 +18,14 @@ namespace BotPane
         /// <summary>Run the crop dialog. Returns path of cropped PNG, or null if cancelled.</summary>
         public static async Task<string?> ShowAsync(XamlRoot root, string path, bool dark)
         {
-            const double viewW = ViewWidth, viewH = ViewHeight;
             // Natural image size
             var bmp = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(path));
-            var image = new Image { Source = bmp, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, Width = viewW, Height = viewH };
+            var image = new Image { Source = bmp, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, Width = ViewWidth, Height = ViewHeight };
 
             double selStartX = 0, selStartY = 0, selEndX = 0, selEndY = 0;
             bool dragging = false, hasSelection = false;
 
-            var overlay = new Canvas { Width = viewW, Height = viewH, Background = new SolidColorBrush(Windows.UI.Color.FromArgb(24, 0, 0, 0)) };
+            var overlay = new Canvas { Width = ViewWidth, Height = ViewHeight, Background = new SolidColorBrush(Windows.UI.Color.FromArgb(24, 0, 0, 0)) };
             var selection = new Rectangle
             {
                 Stroke = new SolidColorBrush(MacTheme.Bot),

@@ -134,22 +134,18 @@ public sealed class TelegramService : IDisposable
     {
         // WTelegram asks this callback for each config value by name; returning null leaves that
         // value to the library.
-        return new Client(what =>
+        return new Client(what => what switch
         {
-            var value = what switch
-            {
-                "api_id" => TelegramCredentials.ApiId,
-                "api_hash" => TelegramCredentials.ApiHash,
-                "session_pathname" => SessionFile,
-                "device_model" => "BotPane for Windows",
-                "system_version" => Environment.OSVersion.VersionString,
-                "app_version" => VersionInfo.Display,
-                "lang_code" => "en",
-                "user_id" => KnownUserId > 0 ? KnownUserId.ToString() : null,
-                "password" => WaitForPassword(),
-                _ => null
-            };
-            return value;
+            "api_id" => TelegramCredentials.ApiId,
+            "api_hash" => TelegramCredentials.ApiHash,
+            "session_pathname" => SessionFile,
+            "device_model" => "BotPane for Windows",
+            "system_version" => Environment.OSVersion.VersionString,
+            "app_version" => VersionInfo.Display,
+            "lang_code" => "en",
+            "user_id" => KnownUserId > 0 ? KnownUserId.ToString() : null,
+            "password" => WaitForPassword(),
+            _ => null
         });
     }
 
