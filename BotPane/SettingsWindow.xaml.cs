@@ -279,11 +279,11 @@ public sealed partial class SettingsWindow : Window
         // Heights per tab in pixels. The width stays BaseWidth.
         int height = index switch
         {
-            0 => 360,
+            0 => BaseHeight,
             1 => 480,
             2 => 400,
             3 => 380,
-            _ => 360,
+            _ => BaseHeight,
         };
         RectInt32 work = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
         PointInt32 p = AppWindow.Position;
