@@ -81,12 +81,12 @@ public partial class App : Application, IXamlMetadataProvider
             }
         });
         AppServices.Current.Load();
-        var s = AppServices.Current.Settings;
+        var settings = AppServices.Current.Settings;
         // Unknown or misspelt saved values are replaced and saved back, so MacTheme.Apply only
         // receives a valid theme and one of Light, Dark or System.
-        if (!Enum.TryParse<MacThemeSet>(s.Theme, true, out _)) s.Theme = "Violet";
-        string appearance = s.Appearance;
-        if (appearance != "Light" && appearance != "Dark" && appearance != "System") s.Appearance = "Dark";
+        if (!Enum.TryParse<MacThemeSet>(settings.Theme, true, out _)) settings.Theme = "Violet";
+        string appearance = settings.Appearance;
+        if (appearance != "Light" && appearance != "Dark" && appearance != "System") settings.Appearance = "Dark";
         AppServices.Current.Save();
         Log("services loaded");
         MacTheme.Apply(AppServices.Current.Settings.Theme, AppServices.Current.Settings.Appearance);

@@ -37,9 +37,9 @@ public sealed partial class LicenceWindow : Window
     public void PlaceBeside(Window owner)
     {
         DisplayArea area = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary);
-        PointInt32 p = owner.AppWindow.Position;
-        SizeInt32 s = owner.AppWindow.Size;
-        int x = p.X + s.Width + 12;
+        PointInt32 ownerPosition = owner.AppWindow.Position;
+        SizeInt32 ownerSize = owner.AppWindow.Size;
+        int x = ownerPosition.X + ownerSize.Width + 12;
         // Moving 12 px right of the owner would push the window past the work area's right edge,
         // so it goes to the owner's left instead. Example: owner at x 1200, width 600, work area
         // 1920 wide gives 1812 + 480 > 1920, so x becomes 1200 - 480 - 12 = 708.
@@ -47,12 +47,12 @@ public sealed partial class LicenceWindow : Window
         {
             // The left placement is clamped to 12 px inside the work area, so on a narrow screen
             // the window may overlap the owner rather than leave the screen.
-            x = Math.Max(area.WorkArea.X + 12, p.X - BaseWidth - 12);
+            x = Math.Max(area.WorkArea.X + 12, ownerPosition.X - BaseWidth - 12);
         }
         // Uses the fixed base size, unlike Resize, which shrinks to the work area; the top is
         // clamped so the title bar stays on screen.
         AppWindow.MoveAndResize(
-            new RectInt32(x, Math.Max(area.WorkArea.Y + 12, p.Y), BaseWidth, BaseHeight));
+            new RectInt32(x, Math.Max(area.WorkArea.Y + 12, ownerPosition.Y), BaseWidth, BaseHeight));
     }
 
     private void Resize()
@@ -91,19 +91,19 @@ public sealed partial class LicenceWindow : Window
         // The accent background stays the same in both themes, so the label is black regardless of
         // light or dark mode.
         ActivateButton.Foreground = new SolidColorBrush(Colors.Black);
-        AppWindowTitleBar t = AppWindow.TitleBar;
-        t.BackgroundColor = Services.MacTheme.Window;
-        t.ForegroundColor = Services.MacTheme.Text;
-        t.ButtonBackgroundColor = Services.MacTheme.Window;
-        t.ButtonForegroundColor = Services.MacTheme.Text;
-        t.ButtonHoverBackgroundColor = Services.MacTheme.ButtonSurface;
-        t.ButtonHoverForegroundColor = Services.MacTheme.Text;
-        t.ButtonPressedBackgroundColor = Services.MacTheme.Border;
-        t.ButtonPressedForegroundColor = Services.MacTheme.Text;
-        t.ButtonInactiveBackgroundColor = Services.MacTheme.Window;
-        t.ButtonInactiveForegroundColor = Services.MacTheme.Secondary;
-        t.InactiveBackgroundColor = Services.MacTheme.Window;
-        t.InactiveForegroundColor = Services.MacTheme.Secondary;
+        AppWindowTitleBar bar = AppWindow.TitleBar;
+        bar.BackgroundColor = Services.MacTheme.Window;
+        bar.ForegroundColor = Services.MacTheme.Text;
+        bar.ButtonBackgroundColor = Services.MacTheme.Window;
+        bar.ButtonForegroundColor = Services.MacTheme.Text;
+        bar.ButtonHoverBackgroundColor = Services.MacTheme.ButtonSurface;
+        bar.ButtonHoverForegroundColor = Services.MacTheme.Text;
+        bar.ButtonPressedBackgroundColor = Services.MacTheme.Border;
+        bar.ButtonPressedForegroundColor = Services.MacTheme.Text;
+        bar.ButtonInactiveBackgroundColor = Services.MacTheme.Window;
+        bar.ButtonInactiveForegroundColor = Services.MacTheme.Secondary;
+        bar.InactiveBackgroundColor = Services.MacTheme.Window;
+        bar.InactiveForegroundColor = Services.MacTheme.Secondary;
         // Called last so the accent resources follow the brushes set above.
         Services.MacTheme.ApplyAccentResources();
     }

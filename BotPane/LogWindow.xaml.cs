@@ -18,10 +18,10 @@ public sealed partial class LogWindow : Window
         InitializeComponent();
         Title = "Log";
         // Runs directly from the constructor, not from a Loaded event.
-        Root_Loaded();
+        SizeAndFill();
     }
 
-    private void Root_Loaded()
+    private void SizeAndFill()
     {
         DisplayArea area = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary);
         AppWindow.Resize(new SizeInt32(
@@ -65,14 +65,14 @@ public sealed partial class LogWindow : Window
                     // Reads the whole file and keeps the last 300 lines; a read error, for example
                     // a file held by its writer, is printed under that file's header instead.
                     string[] lines = System.IO.File.ReadAllLines(file);
-                    foreach (string l in System.Linq.Enumerable.TakeLast(lines, 300))
+                    foreach (string line in lines.TakeLast(300))
                     {
-                        text.AppendLine(l);
+                        text.AppendLine(line);
                     }
                 }
-                catch (Exception rare)
+                catch (Exception ex)
                 {
-                    text.AppendLine(rare.Message);
+                    text.AppendLine(ex.Message);
                 }
                 text.AppendLine();
             }

@@ -851,7 +851,7 @@ public sealed partial class MainWindow : Window
         if (_recorder.IsRecording)
         {
             var path = _recorder.Stop();
-            MicButton.Content = "\U0000E720";
+            MicButton.Content = "\uE720";
             if (path is null || !File.Exists(path)) return;
             try
             {

@@ -154,7 +154,7 @@ namespace BotPane
                 };
                 // The bounds are in the decoder's pixel space with EXIF orientation ignored,
                 // matching the unrotated coordinates computed above.
-                var sb = await decoder.GetSoftwareBitmapAsync(
+                var bitmap = await decoder.GetSoftwareBitmapAsync(
                     Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                     Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
                     transform, Windows.Graphics.Imaging.ExifOrientationMode.IgnoreExifOrientation,
@@ -166,7 +166,7 @@ namespace BotPane
                 var outFile = await folder.CreateFileAsync($"crop-{DateTime.Now:yyyyMMdd-HHmmss}.png", Windows.Storage.CreationCollisionOption.GenerateUniqueName);
                 using var outStream = await outFile.OpenAsync(Windows.Storage.FileAccessMode.ReadWrite);
                 var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, outStream);
-                encoder.SetSoftwareBitmap(sb);
+                encoder.SetSoftwareBitmap(bitmap);
                 await encoder.FlushAsync();
                 return outFile.Path;
             }

@@ -65,19 +65,19 @@ public sealed partial class SettingsWindow : Window
     public void PlaceBeside(Window owner)
     {
         RectInt32 work = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
-        PointInt32 o = owner.AppWindow.Position;
-        SizeInt32 os = owner.AppWindow.Size;
+        PointInt32 ownerPosition = owner.AppWindow.Position;
+        SizeInt32 ownerSize = owner.AppWindow.Size;
 
         // Opens 12 px to the right of the owner. If that would pass the right edge, it flips to
         // the left side. Example: work width 1920, owner at X 1500 and 360 wide gives 1872; 1872 +
         // 480 > 1920, so X becomes max(12, 1500 - 480 - 12) = 1008.
-        int x = o.X + os.Width + 12;
+        int x = ownerPosition.X + ownerSize.Width + 12;
         if (x + BaseWidth > work.X + work.Width)
         {
-            x = Math.Max(work.X + 12, o.X - BaseWidth - 12);
+            x = Math.Max(work.X + 12, ownerPosition.X - BaseWidth - 12);
         }
 
-        int y = Math.Max(work.Y + 12, o.Y);
+        int y = Math.Max(work.Y + 12, ownerPosition.Y);
         // Keeps the bottom 12 px inside the work area. The outer Math.Max below wins if the work
         // area is shorter than the window, pinning it to the top.
         y = Math.Min(y, work.Y + work.Height - BaseHeight - 12);
