@@ -21,7 +21,8 @@ public sealed class MessageRow
         Media = media;
         // Each action is stamped with this message's id so a tap can be routed back to the message
         // it belongs to; a null list becomes empty, which collapses the action bar.
-        Actions = actions?.Select(action => new MessageAction(action.Text, action.Url, action.Data, id)).ToList() ?? [];Text = text;
+        Actions = actions?.Select(action => new MessageAction(action.Text, action.Url, action.Data, id)).ToList() ?? [];
+        Text = text;
         Time = time;
         IsOutgoing = isOutgoing;
         CodeSource = codeSource ?? string.Empty;
@@ -96,7 +97,7 @@ public sealed class MessageRow
     public Visibility TextVisibility { get; }
     public SolidColorBrush CodeFill { get; }
     public SolidColorBrush CodeStroke { get; }
-public string Text { get; }
+    public string Text { get; }
     public string Time { get; }
     public bool IsOutgoing { get; }
     public double FontSize { get; }

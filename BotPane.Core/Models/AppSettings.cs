@@ -1,10 +1,10 @@
 namespace BotPane.Core.Models;
 
+/// <summary>
+/// Enums are written as strings and names in camelCase; null values are omitted from the file.
+/// </summary>
 public sealed class AppSettings
 {
-    /// <summary>
-    /// Enums are written as strings and names in camelCase; null values are omitted from the file.
-    /// </summary>
     public string Theme { get; set; } = "Violet";
 
     public string Appearance { get; set; } = "Dark";
